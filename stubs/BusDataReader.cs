@@ -18,7 +18,7 @@ namespace dSPACE.Common.BusData.Importer
         // The model object read from an element, so that an element shared by references is read once.
         private readonly Dictionary<XElement, object> objects = new();
         // AUTOSAR: the frame triggerings, with their channel, that refer to a frame port.
-        private readonly Dictionary<XElement, List<(Channel, FrameTriggering)>> portUsers = new();
+        private readonly Dictionary<XElement, List<(Channel Channel, FrameTriggering Triggering)>> portUsers = new();
 
         public BusDataReader(XElement root, bool isValidationEnabled)
         {
@@ -137,7 +137,7 @@ namespace dSPACE.Common.BusData.Importer
             foreach (XElement ecuElement in root.Descendants().Where(e => e.Name.LocalName == "ECU-INSTANCE"))
             {
                 var uses = Path(ecuElement, "CONNECTORS/LIN-COMMUNICATION-CONNECTOR/ECU-COMM-PORT-INSTANCES/FRAME-PORT")
-                    .SelectMany(port => portUsers.GetValueOrDefault(port, new()).Select(user => (port, channel: user.Item1, triggering: user.Item2)));
+                    .SelectMany(port => portUsers.GetValueOrDefault(port, new()).Select(user => (port, channel: user.Channel, triggering: user.Triggering)));
                 foreach (var channelUses in uses.GroupBy(use => use.channel))
                 {
                     Ecu ecu = NewEcu(channelUses.Key, ecuElement, Path(ecuElement, "COMM-CONTROLLERS/LIN-MASTER").Any(),
