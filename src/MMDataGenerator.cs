@@ -158,16 +158,16 @@ namespace CbdiLinAdapter
                 message.AddElement(Int("Id", frameTriggering.Identifier));
                 message.AddElement(Int("Length", frame.ByteLength));
 
+                List<string> receiverNames = frameTriggering.ReceivingEcus.Select(receiver => receiver.ShortName).ToList();
                 CellArrayAttribute receivers = new("Receivers");
-                foreach (IEcu receiver in frameTriggering.ReceivingEcus)
+                foreach (string receiverName in receiverNames)
                 {
-                    receivers.AddValue(receiver.ShortName);
+                    receivers.AddValue(receiverName);
                 }
                 string sender = frameTriggering.SendingEcus.FirstOrDefault()?.ShortName;
                 if (sender == null)
                 {
-                    AddError(ErrorSeverity.Warning, Resource.Frame_Missing_Sender, name,
-                        string.Join(", ", frameTriggering.ReceivingEcus.Select(receiver => receiver.ShortName)), channelName);
+                    AddError(ErrorSeverity.Warning, Resource.Frame_Missing_Sender, name, string.Join(", ", receiverNames), channelName);
                 }
                 message.AddElement(MFile.Text("Sender", sender ?? unknownNode));
                 message.AddElement(receivers);
