@@ -221,6 +221,9 @@ namespace CbdiLinAdapter.Tests
                 "R.Empty = [];\nR.Factor = 0.003906250000000;\nR.Text = sprintf('a\\nb');\nR.Names = {'A', 'B'};\n\nR.Single.X = -1;\n\n" +
                 "R.Item(1).X = 1;\n\nR.Item(2).X = 2;\n\n",
                 File.ReadAllText(Target()).Replace(Environment.NewLine, "\n"));
+            string first = File.ReadAllText(Target());
+            MFile.Write(root, new FileInfo(Target()));
+            Assert.Equal(first, File.ReadAllText(Target()));
         }
     }
 }

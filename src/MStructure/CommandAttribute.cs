@@ -17,11 +17,9 @@ namespace CbdiLinAdapter.MStructure {
     protected override string GetValueString() {
       if (value != null) {
         // Text holding a newline is written as sprintf(...) with each newline turned into the two
-        // characters \n. The field itself is overwritten, so every later call sees the already
-        // escaped text.
+        // characters \n. The field keeps the given text, so every call prints the same.
         if (value.IndexOf("\n") != -1) {
-          value = value.Replace("\n", "\\n");
-          return "sprintf(" + value + ")";
+          return "sprintf(" + value.Replace("\n", "\\n") + ")";
         }
         else {
           return value;
