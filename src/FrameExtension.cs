@@ -24,7 +24,7 @@ namespace CbdiLinAdapter
                 else if (channel.FrameTriggerings
                          .Where(frameTriggering => 
                          frameTriggering.Frame.ShortName == frame.ShortName && 
-                         !(frameTriggering.Identifier == frame.FrameTriggerings[0].Identifier))
+                         frameTriggering.Identifier != frame.FrameTriggerings[0].Identifier)
                     .Any())
                 {
                     return false;
