@@ -175,7 +175,7 @@ namespace CbdiLinAdapter
                                                 // 2, anything else reaches Main with code 1.
                                                 if (importException.MessageData.MessageId == 303)
                                                 {
-                                                    string? envVariable = System.Environment.GetEnvironmentVariable("RTIMMSU_CBDI_DISABLE_SCHEMA_CHECK");
+                                                    string? envVariable = Environment.GetEnvironmentVariable("RTIMMSU_CBDI_DISABLE_SCHEMA_CHECK");
                                                     if (!string.IsNullOrEmpty(envVariable) && envVariable == "1")
                                                     {
                                                         busDataImporter.Configuration.IsValidationEnabled = false;

@@ -27,7 +27,7 @@ namespace CbdiLinAdapter.MStructure {
       }
       else {
         // Invariant culture prints digits without group separators, for example -1 or 1000.
-        return this.value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        return this.value.ToString(CultureInfo.InvariantCulture);
       }
     }
 
